@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace RecurringPayment.Tests
@@ -80,6 +81,81 @@ namespace RecurringPayment.Tests
             int inicio = config.IndexOf("key=\"TimeLock\" value=\"");
             Assert.True(inicio > 0);
             Assert.DoesNotContain("|", config.Substring(inicio, config.IndexOf("/>", inicio) - inicio));
+        }
+    }
+
+    //****************************************************************
+    //* Plataforma de prueba (stubs/) con sus certificados, en un puerto libre
+    //****************************************************************
+    public class Plataforma : IDisposable
+    {
+        public readonly string Certificados = Path.Combine(Path.GetTempPath(), "rp-certs-" + Guid.NewGuid().ToString("N"));
+        public readonly string Url;
+        readonly Process proceso;
+
+        public Plataforma()
+        {
+            Programa.Correr(Programa.Base, "bash", "stubs/make-certs.sh " + Certificados + " comercio clave123");
+            int puerto = Programa.PuertoLibre();
+            proceso = Process.Start(new ProcessStartInfo("python3", "stubs/plataforma.py " + puerto + " " + Certificados + " comercio api123")
+            {
+                WorkingDirectory = Programa.Base,
+                UseShellExecute = false,
+                RedirectStandardError = true
+            });
+            Url = "https://localhost:" + puerto + "/pagos";
+            for (int intento = 0; intento < 100; intento++)
+            {
+                try { new TcpClient("127.0.0.1", puerto).Close(); break; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        public void Dispose()
+        {
+            proceso.Kill();
+        }
+    }
+
+    public class EnvioTests : IClassFixture<Plataforma>
+    {
+        readonly Plataforma plataforma;
+
+        public EnvioTests(Plataforma plataforma)
+        {
+            this.plataforma = plataforma;
+        }
+
+        [Fact]
+        public void CadaArchivoEsUnRegistroConLaRespuestaDeLaPlataforma()
+        {
+            string salida = Programa.Ejecutar(Programa.NuevaCarpeta(plataforma.Certificados), "api123", plataforma.Url);
+            Assert.Contains("1¥a¥<respuesta comercio=\"comercio\"><pago id=\"a\"/></respuesta>", salida);
+            Assert.Contains("2¥b¥<respuesta comercio=\"comercio\"><pago id=\"b\"/></respuesta>", salida);
+            Assert.DoesNotContain("reintente", salida);
+        }
+
+        [Fact]
+        public void RutasDeError()
+        {
+            string carpeta = Programa.NuevaCarpeta(plataforma.Certificados);
+            string url_cerrada = "https://localhost:" + Programa.PuertoLibre() + "/pagos";
+
+            // Credenciales rechazadas: el cuerpo del 401 es el resultado y no hay bloqueo.
+            string salida = Programa.Ejecutar(carpeta, "otra", plataforma.Url);
+            Assert.Contains("1¥a¥<error>", salida);
+            Assert.Contains("2¥b¥<error>", salida);
+            Assert.DoesNotContain("reintente", salida);
+
+            // Puerto cerrado: error de comunicación, bloqueo y nada más se envía.
+            salida = Programa.Ejecutar(carpeta, "api123", url_cerrada);
+            Assert.Contains("1¥a¥Error: en comunicación con URL Remota", salida);
+            Assert.Contains("reintente en 1 minutos.", salida);
+            Assert.DoesNotContain("2¥b¥", salida);
+
+            // Un envío sin errores reinicia la espera: el siguiente bloqueo vuelve a 1 minuto.
+            Programa.Ejecutar(carpeta, "api123", plataforma.Url);
+            Assert.Contains("reintente en 1 minutos.", Programa.Ejecutar(carpeta, "api123", url_cerrada));
         }
     }
 }
