@@ -100,8 +100,7 @@ namespace RecurringPayment.Tests
             proceso = Process.Start(new ProcessStartInfo("python3", "stubs/plataforma.py " + puerto + " " + Certificados + " comercio api123")
             {
                 WorkingDirectory = Programa.Base,
-                UseShellExecute = false,
-                RedirectStandardError = true
+                UseShellExecute = false
             });
             Url = "https://localhost:" + puerto + "/pagos";
             for (int intento = 0; intento < 100; intento++)
