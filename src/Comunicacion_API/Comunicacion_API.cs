@@ -21,16 +21,16 @@ namespace Comunicacion_API
         static X509Certificate2 LoadCertificate(string filePath, string password, ref string str_error)
         {
             // Stays null when loading fails; callers must check str_error before using it.
-            X509Certificate2 cert128 = null; ;
+            X509Certificate2 cert = null;
             try
             {
-                cert128 = new X509Certificate2(filePath, password);
+                cert = new X509Certificate2(filePath, password);
             }
             catch (Exception eje)
             {
                 str_error = "Error: Problema cargando el archivo certificado en comunicación con URL Remota: " + filePath + " - " + eje.Message;
             }
-            return cert128;
+            return cert;
         }
         //****************************************************************
         //* Bloqueo de intentos para evitar bloquear la cuenta
@@ -41,14 +41,14 @@ namespace Comunicacion_API
             ldt_fecha_bloqueo = Lectura_Config.GetEntradaConfig("TimeLock", "");
 
             decimal decConteo = 0;
-            decimal decminutos = 0;
+            decimal decsegundos = 0;
 
             // Only a lock request computes a wait; otherwise the counter is reset below.
             if (blnLock)
             {
                 if (ldt_fecha_bloqueo == "")
                 {
-                    decminutos = 60;
+                    decsegundos = 60;
                 }
                 else
                 {
@@ -59,20 +59,20 @@ namespace Comunicacion_API
                     if (decConteo == 0)
                     { 
                         //Primer intento de bloqueo en este cliente
-                        decminutos = 60;
+                        decsegundos = 60;
                     }
                     else
                     { 
                         // Each lock doubles the previous value: 60, then 120, then 240. The date
                         // part of the stored value is never read back here.
-                        decminutos = decConteo * 2;
+                        decsegundos = decConteo * 2;
                     }
                 }
             }
 
-            // With blnLock false decminutos stays 0, so the entry is rewritten with count 0 and
+            // With blnLock false decsegundos stays 0, so the entry is rewritten with count 0 and
             // the next lock starts again at 60.
-            ldt_fecha_bloqueo = DateTime.Now.ToString("dd/MM/yyyy HH:mm") + "|" + decminutos.ToString();
+            ldt_fecha_bloqueo = DateTime.Now.ToString("dd/MM/yyyy HH:mm") + "|" + decsegundos.ToString();
             // The entry is read again rather than reusing the first read, because
             // ldt_fecha_bloqueo was overwritten by the decrypted text and then the new value.
             if (Lectura_Config.GetEntradaConfig("TimeLock", "") == string.Empty)
@@ -87,15 +87,15 @@ namespace Comunicacion_API
             }
 
             // An empty str_error tells the caller there is no lock in force.
-            if (decminutos == 0)
+            if (decsegundos == 0)
             { 
                 str_error = string.Empty;
             }
             else
             { 
-                // decminutos is divided by 60 for display, so the message shows 60 as 1 and 120 as
-                // 2 while the stored value stays in the original units.
-                decimal decBloqueo = decimal.Divide(decminutos, 60);
+                // decsegundos is divided by 60 to show minutes: 60 as 1 and 120 as 2, while the
+                // stored value stays in seconds.
+                decimal decBloqueo = decimal.Divide(decsegundos, 60);
                 str_error = "Error: En Comunicación Remota, valide que el archivo certificado y las credenciales sean válidas. \n" +
                     "Por favor ajuste lo anterior y reintente en " + decBloqueo.ToString() + " minutos.";
             }
