@@ -28,20 +28,17 @@ namespace RecurringPayment
         public static string Encryption(string strText)
         {
             string StrKey = ReadKey();
-            
-
-            var publicKey = StrKey;
-            var testData = Encoding.UTF8.GetBytes(strText);
+            var dataToEncrypt = Encoding.UTF8.GetBytes(strText);
 
             using (var rsa = new RSACryptoServiceProvider(2048))
             {
                 try
                 {
-                    rsa.FromXmlString(publicKey.ToString());
+                    rsa.FromXmlString(StrKey);
 
                     // OAEP padding, so each call produces different ciphertext; stored values
                     // can't be compared as text and must be decrypted.
-                    var encryptedData = rsa.Encrypt(testData, true);
+                    var encryptedData = rsa.Encrypt(dataToEncrypt, true);
                     var base64Encrypted = Convert.ToBase64String(encryptedData);
 
                     return base64Encrypted;
@@ -62,17 +59,16 @@ namespace RecurringPayment
             {
                 try
                 {
-                    var base64Encrypted = strText;
                     rsa.FromXmlString(StrKey);
 
-                    var resultBytes = Convert.FromBase64String(base64Encrypted);
+                    var resultBytes = Convert.FromBase64String(strText);
                     // Throws CryptographicException if the text was not produced with this key or
                     // with OAEP padding.
                     var decryptedBytes = rsa.Decrypt(resultBytes, true);
 
                     var decryptedData = Encoding.UTF8.GetString(decryptedBytes);
 
-                    return decryptedData.ToString();
+                    return decryptedData;
                 }
                 finally
                 {
