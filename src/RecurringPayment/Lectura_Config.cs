@@ -32,5 +32,5 @@ namespace RecurringPayment
             Config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
         }
-        }
+    }
 }
